@@ -355,7 +355,7 @@ private static void AddSettingIfNotExists(string settingsname, bool defaultset)
 
         // Only the keys still left in Keybinds after these removals become build keys.
         keybinds.Remove("Edit");
-        keybinds.Remove("FastResetKeybind");
+        keybinds.Remove("FastReset");
         keybinds.Remove("SecondaryEditKeybind");
         keybinds.Remove("placeBuildKeybind");
 
