@@ -4,7 +4,7 @@
 # with the file of the data folder (STUB_DATA, by default stubs/data) named like the URL's last
 # path segment, or 404. The CA and the api.github.com certificate are made when missing and the
 # CA is handed to Mono with cert-sync.
-import fcntl, http.server, os, ssl, subprocess, sys
+import fcntl, http.server, os, ssl, subprocess
 
 here = os.path.dirname(os.path.abspath(__file__))
 data = os.environ.get("STUB_DATA", os.path.join(here, "data"))
@@ -48,8 +48,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_CONNECT(self):
         self.send_response(200)
         self.end_headers()
-        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-        context.load_cert_chain(os.path.join(certs, "server.pem"))
         self.connection = context.wrap_socket(self.connection, server_side=True)
         self.rfile = self.connection.makefile("rb")
         self.wfile = self.connection.makefile("wb", buffering=0)
@@ -60,6 +58,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 
 make_certs()
+context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+context.load_cert_chain(os.path.join(certs, "server.pem"))
 server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Handler)
 print(server.server_address[1], flush=True)
 try:
