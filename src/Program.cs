@@ -261,18 +261,18 @@ private static void AddKeybindIfNotExists(string keybindName, string defaultKey)
 /// <summary>
 /// Same restart rule as AddKeybindIfNotExists, but for the Settings section.
 /// </summary>
-private static void AddSettingIfNotExists(string settingsname, bool defaultset)
+private static void AddSettingIfNotExists(string settingName, bool defaultValue)
 {
     JObject json = JObject.Parse(File.ReadAllText("settings.json"));
     JObject settings = (JObject)json["Settings"];
 
-    if (!settings.ContainsKey(settingsname))
+    if (!settings.ContainsKey(settingName))
     {
-        settings.Add(settingsname, (defaultset));
+        settings.Add(settingName, (defaultValue));
         json["Settings"] = settings;
 
         File.WriteAllText("settings.json", json.ToString());
-        Console.WriteLine($"Added keybind: {settingsname} - {defaultset}");
+        Console.WriteLine($"Added keybind: {settingName} - {defaultValue}");
 
         Process.Start(Assembly.GetEntryAssembly().Location);
         Environment.Exit(0);
@@ -346,7 +346,7 @@ private static void AddSettingIfNotExists(string settingsname, bool defaultset)
 
         string resetKey = keybinds["FastReset"].ToString();
 
-        string SeceditKey = keybinds["SecondaryEditKeybind"].ToString();
+        string secondaryEditKey = keybinds["SecondaryEditKeybind"].ToString();
 
         string wallKey = keybinds["Wall"].ToString();
         string floorKey = keybinds["Floor"].ToString();
@@ -518,7 +518,7 @@ private static void AddSettingIfNotExists(string settingsname, bool defaultset)
                     }
                     // The secondary key sends the edit key itself before arming, so it behaves
                     // like pressing edit.
-                    if (GetAsyncKeyState(SeceditKey[0]) < 0 && !firstStateChange && !secondStateChange)
+                    if (GetAsyncKeyState(secondaryEditKey[0]) < 0 && !firstStateChange && !secondStateChange)
                     {
                         SimulateKeyPress((byte)editKey[0]);
                         secondStateChange = true;
