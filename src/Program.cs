@@ -104,11 +104,11 @@ internal class Program
                 JArray releasesArray = JArray.Parse(client.DownloadString(apiUrl));
                 int totalDownloads = 0;
 
-                foreach (JToken release in releasesArray)
+                foreach (JObject release in releasesArray)
                 {
                     // Sums download_count over every asset of every release in the one response.
                     // Any missing field or failed request lands in the catch and is only printed.
-                    JArray assetsArray = (JArray)((JObject)release)["assets"];
+                    JArray assetsArray = (JArray)release["assets"];
 
                     foreach (JObject asset in assetsArray)
                     {
@@ -137,9 +137,9 @@ internal class Program
 
                 JArray releasesArray = JArray.Parse(client.DownloadString(apiUrl));
 
-                foreach (JToken release in releasesArray)
+                foreach (JObject release in releasesArray)
                 {
-                    string body = ((JObject)release)["body"].ToString();
+                    string body = release["body"].ToString();
                     Console.WriteLine("- " + body);
                 }
             }
@@ -268,7 +268,7 @@ private static void AddSettingIfNotExists(string settingName, bool defaultValue)
 
     if (!settings.ContainsKey(settingName))
     {
-        settings.Add(settingName, (defaultValue));
+        settings.Add(settingName, defaultValue);
         json["Settings"] = settings;
 
         File.WriteAllText("settings.json", json.ToString());
@@ -411,7 +411,7 @@ private static void AddSettingIfNotExists(string settingName, bool defaultValue)
             {
                 lastForegroundWindow = foregroundWindow;
                 Thread.Sleep(100);
-                StringBuilder windowTitle = new StringBuilder(256);
+                StringBuilder windowTitle = new StringBuilder(maxWindowTitleLength);
                 GetWindowText(foregroundWindow, windowTitle, windowTitle.Capacity);
                 if (logInput == true)
                 {
@@ -431,7 +431,7 @@ private static void AddSettingIfNotExists(string settingName, bool defaultValue)
             {
 
                 // A negative result means the high bit is set, so the key is down right now.
-                if (GetAsyncKeyState((int)key) < 0)
+                if (GetAsyncKeyState(key) < 0)
                 {
                     secondStateChange = false;
                     firstStateChange = false;
@@ -507,7 +507,7 @@ private static void AddSettingIfNotExists(string settingName, bool defaultValue)
 
                     if ((GetAsyncKeyState(0x01) & 0x8000) == 0 && firstStateChange == true && secondStateChange == true)
                     {
-                        System.Threading.Thread.Sleep(delay);
+                        Thread.Sleep(delay);
                         if (logInput == true)
                         {
                             Console.WriteLine("Triggered edit on release");
@@ -531,7 +531,7 @@ private static void AddSettingIfNotExists(string settingName, bool defaultValue)
 
                     if ((GetAsyncKeyState(0x01) & 0x8000) == 0 && firstStateChange == true && secondStateChange == true)
                     {
-                        System.Threading.Thread.Sleep(delay);
+                        Thread.Sleep(delay);
                         if (logInput == true)
                         {
                             Console.WriteLine("Triggered edit on release");
@@ -551,7 +551,7 @@ private static void AddSettingIfNotExists(string settingName, bool defaultValue)
             }
 
             // Sets the poll rate to about 10 ms per loop, plus the sleeps in any branch taken.
-            System.Threading.Thread.Sleep(10);
+            Thread.Sleep(10);
         }
     }
 
